@@ -106,7 +106,7 @@ namespace TelroDex
         {
             // All bar widths are given at 96 DPI and scaled. At 120 DPI s = 1.25 and each window
             // button is 57 px wide.
-            float s = DeviceDpi / 96f;
+            float s = Tema.Dpi(this) / 96f;
             // The bar's bottom pixel row is left out of the button height.
             int h = ust.Height - 1;
             // The layout runs right to left. Each control is placed relative to the Left edge of
@@ -297,7 +297,7 @@ namespace TelroDex
         {
             get
             {
-                uint p = (uint)DeviceDpi;
+                uint p = (uint)Tema.Dpi(this);
                 // Index 33 is the sizing frame and 92 is the padded border. Together they give the
                 // overhang of a maximized window. The fallback covers systems without
                 // GetSystemMetricsForDpi, where the call throws.
@@ -347,7 +347,7 @@ namespace TelroDex
                 Point p = PointToClient(new Point((short)(x & 0xFFFF), (short)((x >> 16) & 0xFFFF)));
                 // At 144 DPI the top resize band is 6 * 144 / 96 = 9 px, and each corner zone is
                 // 18 px wide.
-                int edge = (int)(6f * DeviceDpi / 96f);
+                int edge = (int)(6f * Tema.Dpi(this) / 96f);
                 // A maximized window cannot be resized, so the whole bar acts as caption there.
                 if (WindowState != FormWindowState.Maximized && p.Y < edge)
                     m.Result = (IntPtr)(p.X < edge * 2 ? HTTOPLEFT : (p.X > ClientSize.Width - edge * 2 ? HTTOPRIGHT : HTTOP));

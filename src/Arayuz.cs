@@ -49,7 +49,7 @@ namespace TelroDex
         {
             // Both painting and hit testing use this rectangle, so the clickable area always
             // matches what is drawn.
-            float olcek = DeviceDpi / 96f;
+            float olcek = Tema.Dpi(this) / 96f;
             int genislik = (int)(92 * olcek);
             int yukseklik = Height - 2;
             // Tabs sit side by side from a 3-unit left margin with a 2-unit gap, all scaled by
@@ -64,7 +64,7 @@ namespace TelroDex
             g.SmoothingMode = SmoothingMode.AntiAlias;
             g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.ClearTypeGridFit;
             g.Clear(Tema.Zemin);
-            float olcek = DeviceDpi / 96f;
+            float olcek = Tema.Dpi(this) / 96f;
 
             // Tüm izin yuvarlak bir zemini var; seçili bölüm bunun üzerinde ikinci içe
             // oturmuş bir kutu.
@@ -120,7 +120,7 @@ namespace TelroDex
         /// The radius must be at most half the rectangle's shorter side. Beyond that the corner
         /// arcs overlap and the shape folds over itself.
         /// </summary>
-        private static GraphicsPath Yuvarlak(Rectangle r, float yaricap)
+        internal static GraphicsPath Yuvarlak(Rectangle r, float yaricap)
         {
             float cap = yaricap * 2f;
             var yol = new GraphicsPath();
@@ -323,7 +323,7 @@ namespace TelroDex
             base.WndProc(ref m);
         }
 
-        private float Olcek => DeviceDpi / 96f;
+        private float Olcek => Tema.Dpi(this) / 96f;
 
         private Bitmap? Isaret()
         {
@@ -465,7 +465,7 @@ namespace TelroDex
         {
             get
             {
-                float olcek = DeviceDpi / 96f;
+                float olcek = Tema.Dpi(this) / 96f;
                 using Font yazi = Tema.Yazitipi(9f, FontStyle.Regular);
                 int metin = TextRenderer.MeasureText("v" + Yapilandirma.Surum, yazi, Size.Empty, TextFormatFlags.NoPadding).Width;
                 // With the warning shown, x points past the text and the 5-unit gap to the centre
@@ -480,7 +480,7 @@ namespace TelroDex
         {
             get
             {
-                float olcek = DeviceDpi / 96f;
+                float olcek = Tema.Dpi(this) / 96f;
                 using Font yazi = Tema.Yazitipi(9f, FontStyle.Regular);
                 int genislik = TextRenderer.MeasureText("v" + Yapilandirma.Surum, yazi).Width + (int)(12 * olcek);
                 // The extra 20 units make room for the 5-unit gap and the 16-unit circle in
@@ -494,7 +494,7 @@ namespace TelroDex
             Graphics g = e.Graphics;
             g.SmoothingMode = SmoothingMode.AntiAlias;
             g.Clear(Tema.Zemin);
-            float olcek = DeviceDpi / 96f;
+            float olcek = Tema.Dpi(this) / 96f;
 
             if (uzerinde || (Focused && ShowFocusCues))
             {
@@ -668,6 +668,190 @@ namespace TelroDex
                     p.Close();
                     break;
             }
+        }
+    }
+
+    /// <summary>
+    /// Yuvarlak köşeli düğme. Ana düğme vurgu rengiyle dolar, ötekinin yalnız çizgisi var;
+    /// köşelerin dışı Arka rengiyle boyanır ki düğme bulunduğu zemine karışsın.
+    /// </summary>
+    internal sealed class YuvarlakDugme : Control
+    {
+        private bool ana;
+        private string? simge;
+        private Color arka = Tema.Zemin;
+        private bool uzerinde;
+        private bool basili;
+
+        public YuvarlakDugme()
+        {
+            SetStyle(ControlStyles.UserPaint | ControlStyles.ResizeRedraw
+                     | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);
+            Cursor = Cursors.Hand;
+            TabStop = true;
+            AccessibleRole = AccessibleRole.PushButton;
+        }
+
+        public bool Ana
+        {
+            get => ana;
+            set
+            {
+                ana = value;
+                Invalidate();
+            }
+        }
+
+        /// <summary>Metnin önündeki simge yazı tipi karakteri; yoksa null.</summary>
+        public string? Simge
+        {
+            get => simge;
+            set
+            {
+                simge = value;
+                Invalidate();
+            }
+        }
+
+        public Color Arka
+        {
+            get => arka;
+            set
+            {
+                arka = value;
+                Invalidate();
+            }
+        }
+
+        private float Olcek => Tema.Dpi(this) / 96f;
+
+        /// <summary>Simge, metin ve iki yandaki 14 birimlik payın sığdığı genişlik.</summary>
+        public int TercihEdilenGenislik
+        {
+            get
+            {
+                float olcek = Olcek;
+                int genislik = TextRenderer.MeasureText(Text, Font, Size.Empty, TextFormatFlags.NoPadding).Width + (int)(28 * olcek);
+                if (simge != null)
+                {
+                    using Font simgeYazi = Tema.Simge(9);
+                    genislik += TextRenderer.MeasureText(simge, simgeYazi, Size.Empty, TextFormatFlags.NoPadding).Width + (int)(6 * olcek);
+                }
+                return genislik;
+            }
+        }
+
+        protected override void OnPaint(PaintEventArgs e)
+        {
+            Graphics g = e.Graphics;
+            g.SmoothingMode = SmoothingMode.AntiAlias;
+            g.Clear(arka);
+            float olcek = Olcek;
+            Rectangle r = new Rectangle(0, 0, Width - 1, Height - 1);
+
+            Color dolgu;
+            Color yazi;
+            if (ana)
+            {
+                // Ana düğme basılıyken koyulaşır, üzerindeyken biraz açılır; kapalıyken soluk.
+                dolgu = !Enabled ? Tema.CizgiGuclu : basili ? ControlPaint.Dark(Tema.Vurgu, 0.1f)
+                    : uzerinde ? ControlPaint.Light(Tema.Vurgu, 0.2f) : Tema.Vurgu;
+                yazi = Tema.VurguYazi;
+            }
+            else
+            {
+                dolgu = basili ? Tema.CizgiGuclu : uzerinde ? Tema.Secili : arka;
+                yazi = Enabled ? Tema.Yazi : Tema.Soluk;
+            }
+
+            using (GraphicsPath yol = BolumSecici.Yuvarlak(r, Math.Min(8f * olcek, r.Height / 2f)))
+            {
+                using (var firca = new SolidBrush(dolgu))
+                    g.FillPath(firca, yol);
+                if (!ana)
+                {
+                    using var kalem = new Pen(Tema.CizgiGuclu);
+                    g.DrawPath(kalem, yol);
+                }
+                if (Focused && ShowFocusCues)
+                {
+                    using var odak = new Pen(ana ? Tema.Yazi : Tema.Vurgu, 2f);
+                    g.DrawPath(odak, yol);
+                }
+            }
+
+            // Simge ve metin bir bütün olarak ortalanır.
+            using Font simgeYazi = Tema.Simge(9);
+            Size metinBoyut = TextRenderer.MeasureText(g, Text, Font, Size.Empty, TextFormatFlags.NoPadding);
+            int simgeGenislik = simge == null ? 0
+                : TextRenderer.MeasureText(g, simge, simgeYazi, Size.Empty, TextFormatFlags.NoPadding).Width + (int)(6 * olcek);
+            int x = (Width - simgeGenislik - metinBoyut.Width) / 2;
+            if (simge != null)
+                TextRenderer.DrawText(g, simge, simgeYazi, new Rectangle(x, 0, simgeGenislik, Height), yazi,
+                    TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
+            TextRenderer.DrawText(g, Text, Font, new Rectangle(x + simgeGenislik, 0, metinBoyut.Width + 2, Height), yazi,
+                TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
+        }
+
+        protected override void OnTextChanged(EventArgs e)
+        {
+            Invalidate();
+            base.OnTextChanged(e);
+        }
+
+        protected override void OnEnabledChanged(EventArgs e)
+        {
+            Invalidate();
+            base.OnEnabledChanged(e);
+        }
+
+        protected override void OnMouseEnter(EventArgs e)
+        {
+            uzerinde = true;
+            Invalidate();
+        }
+
+        protected override void OnMouseLeave(EventArgs e)
+        {
+            uzerinde = false;
+            basili = false;
+            Invalidate();
+        }
+
+        protected override void OnMouseDown(MouseEventArgs e)
+        {
+            if (e.Button == MouseButtons.Left)
+            {
+                basili = true;
+                Invalidate();
+            }
+            base.OnMouseDown(e);
+        }
+
+        protected override void OnMouseUp(MouseEventArgs e)
+        {
+            basili = false;
+            Invalidate();
+            base.OnMouseUp(e);
+        }
+
+        protected override void OnGotFocus(EventArgs e)
+        {
+            Invalidate();
+            base.OnGotFocus(e);
+        }
+
+        protected override void OnLostFocus(EventArgs e)
+        {
+            Invalidate();
+            base.OnLostFocus(e);
+        }
+
+        protected override void OnKeyDown(KeyEventArgs e)
+        {
+            if (e.KeyCode == Keys.Return || e.KeyCode == Keys.Space)
+                OnClick(EventArgs.Empty);
+            base.OnKeyDown(e);
         }
     }
 }

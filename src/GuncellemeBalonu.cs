@@ -85,7 +85,7 @@ namespace TelroDex
         /// O is the scale factor for the current DPI: 1.0 at 96 DPI and 1.5 at 144 DPI, where the 9
         /// px arrow height becomes 13.
         /// </summary>
-        private float O { get { return DeviceDpi / 96f; } }
+        private float O { get { return Tema.Dpi(this) / 96f; } }
         private int OkYuksekligi { get { return (int)(9 * O); } }
 
         /// <summary>

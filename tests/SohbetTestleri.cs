@@ -1,0 +1,118 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Windows.Forms;
+using Xunit;
+
+namespace TelroDex.Testler
+{
+    [Collection("TelroDex")]
+    public sealed class SohbetTestleri
+    {
+        private readonly Ortam o;
+
+        public SohbetTestleri(Ortam ortam)
+        {
+            o = ortam;
+        }
+
+        [Fact]
+        public void OturumluHazirKullaniciyaAnahtarYapar_AnahtarHazirlaYenisiniYapar()
+        {
+            o.GirisYap("zeynep");
+            o.KodAc();
+            o.Bekle(() => AnahtarKasasi.KullaniciOku("TelroDex:api-anahtari") == "zeynep");
+            string ilk = AnahtarKasasi.Oku("TelroDex:api-anahtari");
+            Assert.StartsWith("tdx-", ilk);
+            o.Bekle(() => o.SonDurum()?["anahtar"] == null);
+
+            o.KodIste("anahtarHazirla");
+            o.Bekle(() => AnahtarKasasi.Oku("TelroDex:api-anahtari") != ilk);
+            Assert.Equal("zeynep", AnahtarKasasi.KullaniciOku("TelroDex:api-anahtari"));
+        }
+
+        [Fact]
+        public void OturumYokkenDurumGirisYokDer()
+        {
+            o.OturumuKapat();
+            AnahtarKasasi.Sil("TelroDex:api-anahtari");
+            o.KodAc();
+            o.Bekle(() => o.SonDurum()?["anahtar"] is Dictionary<string, object> a && Equals(a["durum"], "giris-yok"));
+            Assert.Null(o.SonDurum()["hesap"]);
+        }
+
+        [Fact]
+        public void SitedenOtomatikGuncellemeKapanirVeDurumGeriGonderilir()
+        {
+            var sayfa = o.SohbetSayfasi;
+            int once = sayfa.Gonderilenler.Count;
+            o.UI(() => sayfa.SayfadanGonder("{\"uygulama\":{\"islem\":\"otomatik\",\"deger\":false}}"));
+            Assert.False(Tercihler.Oku().OtomatikGuncelle);
+            var durum = (Dictionary<string, object>)Ortam.Iletiler(sayfa).Skip(once).Last(m => Equals(m["tur"], "uygulama"))["durum"];
+            Assert.Equal(false, durum["otomatik"]);
+            Assert.Equal(Yapilandirma.Surum, durum["surum"]);
+            o.UI(() => sayfa.SayfadanGonder("{\"uygulama\":{\"islem\":\"otomatik\",\"deger\":true}}"));
+            Assert.True(Tercihler.Oku().OtomatikGuncelle);
+        }
+
+        [Fact]
+        public void GirisSayfasiSeciciyiGizlerKoduReddeder_BaskaAdresGorunumdeAcilmaz()
+        {
+            var sayfa = o.SohbetSayfasi;
+            o.UI(() => o.Pencere.Sohbet.GirisSayfasi());
+            try
+            {
+                Assert.True(o.Pencere.GirisModundaMi);
+                Assert.False(o.UI(() => o.Pencere.Controls.OfType<BaslikCubugu>().Single().Controls.OfType<BolumSecici>().Single().Visible));
+                o.UI(() => o.Pencere.BolumSec("kod"));
+                Assert.True(o.UI(() => o.Pencere.Sohbet.Visible && !o.Pencere.Kod.Visible));
+            }
+            finally
+            {
+                o.UI(() => o.Pencere.Sohbet.Yukle());
+            }
+            Assert.False(o.Pencere.GirisModundaMi);
+
+            // Sitede kalmayan adres görünümde açılmaz; tarayıcıya bırakılır.
+            o.UI(() => sayfa.Navigate("https://baska.example/"));
+            Assert.Equal(Ortam.Adres, sayfa.Source);
+        }
+
+        [Fact]
+        public void CtrlNMenudenVeSitedenYeniSohbetDugmesineTiklar()
+        {
+            var sayfa = o.SohbetSayfasi;
+            int once = sayfa.CalistirilanBetikler.Count;
+            o.UI(() => o.Pencere.Komut("yeni-sohbet"));
+            o.UI(() => sayfa.SayfadanGonder("{\"kisayol\":\"yeni-sohbet\"}"));
+            Assert.Equal(2, sayfa.CalistirilanBetikler.Skip(once).Count(b => b.Contains("getElementById(\"chat-new\")")));
+            Assert.True(o.UI(() => o.Pencere.Sohbet.Visible));
+        }
+
+        [Fact]
+        public void FikirUretKodSayfasindanSununcununFikirleriniVerir()
+        {
+            o.GirisYap("zeynep");
+            o.KodAc();
+            var yanit = o.KodIste("fikirUret", new Dictionary<string, object>
+            {
+                ["onceki"] = new object[] { "«Giriş sayfası» için birim testleri yaz" }, ["basliklar"] = new object[] { "Giriş sayfası" }
+            });
+            var fikirler = (object[])((Dictionary<string, object>)yanit["sonuc"])["fikirler"];
+            var basliklar = fikirler.Cast<Dictionary<string, object>>().Select(f => (string)f["baslik"]).ToList();
+            Assert.Contains("«Giriş sayfası» kodunu sadeleştir", basliklar);
+            Assert.DoesNotContain("«Giriş sayfası» için birim testleri yaz", basliklar);
+        }
+
+        [Fact]
+        public void CikisYapOturumuBitirirCerezleriSilerGirisSayfasiniAcar()
+        {
+            string cerez = o.GirisYap("mert");
+            Assert.Equal(200, Ortam.Sor("api/hesap", cerez).Durum);
+            o.UI(() => o.Pencere.Sohbet.CikisYap()).Wait();
+            Assert.Equal(401, Ortam.Sor("api/hesap", cerez).Durum);
+            Assert.Empty(o.SohbetSayfasi.CookieManager.GetCookiesAsync(Ortam.Adres).Result);
+            Assert.Equal(Ortam.Adres + "giris", o.SohbetSayfasi.Source);
+            o.UI(() => o.Pencere.Sohbet.Yukle());
+        }
+    }
+}
