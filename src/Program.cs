@@ -58,7 +58,7 @@ namespace TelroDex
                         if (pencere.IsHandleCreated) pencere.BeginInvoke(new Action(pencere.OneGetir));
                     }
                 }
-                catch (Exception e)
+                catch (Exception e) when (!(e is ThreadAbortException))
                 {
                     Gunluk.Yaz("Açılış kanalı dinlenemedi: " + e.Message);
                 }

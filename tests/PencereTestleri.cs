@@ -58,11 +58,17 @@ namespace TelroDex.Testler
                 var ilk = new AnaPencere();
                 _ = ilk.Handle;
                 ilk.Bounds = new System.Drawing.Rectangle(40, 30, 900, 640);
+                ilk.WindowState = FormWindowState.Maximized;
                 ilk.Close();
                 Assert.Equal(new[] { 40, 30, 900, 640 }, Tercihler.Oku().Pencere);
+                Assert.True(Tercihler.Oku().PencereBuyuk);
                 var sonraki = new AnaPencere();
+                Assert.Equal(FormWindowState.Maximized, sonraki.WindowState);
+                sonraki.WindowState = FormWindowState.Normal;
                 Assert.Equal(new System.Drawing.Rectangle(40, 30, 900, 640), sonraki.Bounds);
-                sonraki.Dispose();
+                _ = sonraki.Handle;
+                sonraki.Close();
+                Assert.False(Tercihler.Oku().PencereBuyuk);
             });
         }
 

@@ -1,5 +1,5 @@
 /*
- * Yedek: Windows Kimlik Yöneticisi'nin (Credential Manager) AnahtarKasasi'nin çağırdığı işlevleri,
+ * Yerine geçen: Windows Kimlik Yöneticisi'nin (Credential Manager) AnahtarKasasi'nin çağırdığı işlevleri,
  * yani advapi32'deki CredWriteW, CredReadW, CredDeleteW ve CredFree. İşletim sistemi Windows
  * olmayan yerde çıktı klasörüne libadvapi32.so olarak derlenir ve yalnız orada kullanılır:
  *   gcc -shared -fPIC -O2 -o <çıktı>/libadvapi32.so stubs/advapi32/advapi32.c
