@@ -139,6 +139,7 @@ namespace TelroDex.Testler
             o.Bekle(() => o.SonDurum()["kurulum"] is Dictionary<string, object> k && Equals(k["durum"], "hata"), 120);
             Assert.Equal("İndirilemedi. İnternet bağlantını denetle.", ((Dictionary<string, object>)o.SonDurum()["kurulum"])["ileti"]);
             Assert.True(OpenCodeKurucu.KuruluMu);
+            Assert.Equal(OpenCodeKurucu.Ikili, ((Dictionary<string, object>)o.KodIste("yenidenAra")["sonuc"])["opencode"]);
         }
 
         [Fact]

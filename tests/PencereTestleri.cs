@@ -73,6 +73,26 @@ namespace TelroDex.Testler
         }
 
         [Fact]
+        public void KodGoreviSurerkenKapatmaSorar_VazgecilirsePencereKalir()
+        {
+            o.KodAc();
+            o.KodIste("calisiyor", new Dictionary<string, object> { ["deger"] = true });
+            try
+            {
+                o.Pencere.BeginInvoke(new Action(o.Pencere.Close));
+                Form soru = null;
+                o.Bekle(() => (soru = Application.OpenForms.Cast<Form>().FirstOrDefault(f => !(f is AnaPencere) && f.Visible)) != null, arayuzde: false);
+                o.UI(() => soru.Close());
+                o.Bekle(() => !Application.OpenForms.Cast<Form>().Contains(soru));
+                Assert.True(o.UI(() => o.Pencere.Visible && !o.Pencere.IsDisposed));
+            }
+            finally
+            {
+                o.KodIste("calisiyor", new Dictionary<string, object> { ["deger"] = false });
+            }
+        }
+
+        [Fact]
         public void TercihlerDosyadanYenidenOkununcaKalir_BozukDosyaVarsayilanVerir()
         {
             Tercihler.Deger.GithubSetleri = new List<string> { "repos" };

@@ -78,14 +78,26 @@ namespace TelroDex.Testler
         }
 
         [Fact]
-        public void CtrlNMenudenVeSitedenYeniSohbetDugmesineTiklar()
+        public void KisayollarSitedekiDugmelereTiklar_KodSayfasiSitenAyarSayfalariniAcar()
         {
             var sayfa = o.SohbetSayfasi;
             int once = sayfa.CalistirilanBetikler.Count;
             o.UI(() => o.Pencere.Komut("yeni-sohbet"));
             o.UI(() => sayfa.SayfadanGonder("{\"kisayol\":\"yeni-sohbet\"}"));
-            Assert.Equal(2, sayfa.CalistirilanBetikler.Skip(once).Count(b => b.Contains("getElementById(\"chat-new\")")));
+            o.UI(() => sayfa.SayfadanGonder("{\"kisayol\":\"ara\"}"));
+            o.UI(() => o.Pencere.Komut("uygulama-ayarlari"));
+            var betikler = sayfa.CalistirilanBetikler.Skip(once).ToList();
+            Assert.Equal(2, betikler.Count(b => b.Contains("getElementById(\"chat-new\")")));
+            Assert.Contains(betikler, b => b.Contains("getElementById(\"search-open\")"));
+            Assert.Contains(betikler, b => b.Contains("getElementById(\"settings-open\")"));
+
+            o.KodAc();
+            o.KodIste("kullanimAc");
             Assert.True(o.UI(() => o.Pencere.Sohbet.Visible));
+            Assert.Equal(Ortam.Adres + "ayarlar/kullanim", sayfa.Source);
+            o.KodIste("hesapAyarlari");
+            Assert.Equal(Ortam.Adres + "ayarlar/hesap", sayfa.Source);
+            o.UI(() => o.Pencere.Sohbet.Yukle());
         }
 
         [Fact]
