@@ -368,6 +368,8 @@ namespace TelroDex
                 {
                     case "hazir":
                         sayfaHazir = true;
+                        // Yeniden yüklenen sayfanın ilk betiği açılıştaki temayı taşır; şimdiki uygulanır.
+                        TemaUygula();
                         if (Sunucu.Ikili == null) Sunucu.IkiliBul();
                         Yanitla(id, DurumBilgisi());
                         AnahtarHazirla();
@@ -585,12 +587,14 @@ namespace TelroDex
             string komut = Json.Metin(ileti, "komut") ?? "";
             string konum = Json.Metin(ileti, "konum");
             if (string.IsNullOrEmpty(konum) || !Directory.Exists(konum)) konum = klasor;
-            // Komutun sonunda geçerli konum da yazdırılır: arayüz konsolda yapılan cd'yi de yansıtır.
+            // Komutun sonunda geçerli konum da yazdırılır: arayüz konsolda yapılan cd'yi de yansıtır. Çıkış kodu
+            // komutunkidir: son programın kodu, son deyim başarısızsa 1.
             string tam = "[Console]::OutputEncoding = [Text.Encoding]::UTF8; $ProgressPreference = 'SilentlyContinue'; "
                 + "Set-Location -LiteralPath '" + konum.Replace("'", "''") + "'\n" + komut
-                + "\nWrite-Output ('" + KonumIsareti + "' + (Get-Location).Path)";
+                + "\n$__kod = if ($?) { 0 } elseif ($LASTEXITCODE) { $LASTEXITCODE } else { 1 }"
+                + "\nWrite-Output ('" + KonumIsareti + "' + (Get-Location).Path); exit $__kod";
             var psi = new ProcessStartInfo("powershell.exe",
-                "-NoProfile -NonInteractive -ExecutionPolicy Bypass -EncodedCommand " +
+                "-NoProfile -NonInteractive -ExecutionPolicy Bypass -OutputFormat Text -EncodedCommand " +
                 Convert.ToBase64String(Encoding.Unicode.GetBytes(tam)))
             {
                 UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true,

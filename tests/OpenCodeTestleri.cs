@@ -116,6 +116,21 @@ namespace TelroDex.Testler
         }
 
         [Fact]
+        public void KonsolHatasiDuzMetinGelir_CikisKoduKomutunkidir()
+        {
+            o.KodAc();
+            o.KodIste("klasorAc", new Dictionary<string, object> { ["yol"] = klasor });
+            o.Bekle(() => Sunucu.Klasor != null);
+            Dictionary<string, object> Komut(string komut) => (Dictionary<string, object>)o.KodIste("komut",
+                new Dictionary<string, object> { ["komut"] = komut }, 120)["sonuc"];
+
+            var sonuc = Komut("Get-Item yok.txt");
+            Assert.Matches("^\\s*Get-Item: [^\u001b]*Cannot find path '[^']*yok.txt' because it does not exist.$", (string)sonuc["cikti"]);
+            Assert.Equal(1, sonuc["kod"]);
+            Assert.Equal(2, Komut("ls /olmayan")["kod"]);
+        }
+
+        [Fact]
         public void EvKlasoruCalismaOrtamiOlarakReddedilir()
         {
             o.KodAc();

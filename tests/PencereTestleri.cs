@@ -161,5 +161,24 @@ namespace TelroDex.Testler
                 Tema.Degisti -= dinleyici;
             }
         }
+
+        [Fact]
+        public void YenidenYuklenenKodSayfasiSimdikiTemayiAlir()
+        {
+            o.KodAc();
+            var sohbet = o.SohbetSayfasi;
+            o.UI(() => sohbet.SayfadanGonder("{\"tema\":{\"koyu\":true,\"ton\":\"kursun\"}}"));
+            try
+            {
+                int once = o.KodSayfasi.CalistirilanBetikler.Count;
+                o.UI(() => o.Pencere.Kod.Yenile());
+                o.KodIste("hazir");
+                Assert.Contains(o.KodSayfasi.CalistirilanBetikler.Skip(once), b => b.Contains("'dark'") && b.Contains("h.dataset.ton='kursun'"));
+            }
+            finally
+            {
+                o.UI(() => sohbet.SayfadanGonder("{\"tema\":{\"koyu\":false}}"));
+            }
+        }
     }
 }
