@@ -95,7 +95,7 @@ internal static class Kurulum
         }
 
         using var ekran = new KurulumPenceresi();
-        Application.Run(ekran);
+        ekran.ShowDialog();
 
         return false;
     }
@@ -451,11 +451,12 @@ internal static class Kurulum
         MessageBox.Show(sahip, "TelroDex kaldırıldı.", "TelroDex", MessageBoxButtons.OK, MessageBoxIcon.Information);
 
         // Calisan exe kendi klasorunu silemez; komut birkac saniye bekleyip klasorleri siler.
+        // Ana pencere kapanirken tercihleri yeniden yazdigindan ayar klasoru de burada silinir.
         var yerelVeri = Yapilandirma.YerelVeriKlasoru;
         // The ping to loopback with -n 3 sends three echoes about a second apart, so rmdir starts
         // roughly two seconds later, after this process has exited and released its exe; the
         // running exe cannot delete its own folder.
-        var komut = $"/d /c ping 127.0.0.1 -n 3 > nul & rmdir /s /q {T(Klasor)}";
+        var komut = $"/d /c ping 127.0.0.1 -n 3 > nul & rmdir /s /q {T(Klasor)} & rmdir /s /q {T(Yapilandirma.AyarKlasoru)}";
 
         if (openCodeKaldir)
         {

@@ -57,13 +57,13 @@ namespace TelroDex.Testler
             Thread isParcacigi = Calistir(() => sonuc = Kurulum.Baslangic(new string[0]));
             Form pencere = Bul(f => f is KurulumPenceresi);
             Assert.Equal("TelroDex'yu kur", pencere.Text);
-            pencere.Invoke(new Action(pencere.Close));
+            pencere.Invoke(new Action(() => pencere.Controls.OfType<Button>().First(b => b.Text == "Vazgeç").PerformClick()));
             Assert.True(isParcacigi.Join(10000));
             Assert.False(sonuc);
         }
 
         [Fact]
-        public void KaldirmaKlasorleriKaydiVeApiAnahtariniSiler_OpenCodeKalir()
+        public void SitedenKaldirmaKlasorleriKaydiVeApiAnahtariniSiler_OpenCodeKalir()
         {
             Directory.CreateDirectory(Kurulum.Klasor);
             File.WriteAllText(Kurulum.Exe, "eski");
@@ -75,10 +75,14 @@ namespace TelroDex.Testler
             Tercihler.Kaydet();
             string gunluk = Path.Combine(Yapilandirma.YerelVeriKlasoru, "gunluk.txt");
             Gunluk.Yaz("kaldırma denemesi");
+            Directory.CreateDirectory(Gomulu.KodKlasoru);
+            // Uygulama kapanırken tercihleri yazar; testin ana penceresi yine de açık kalır.
+            FormClosingEventHandler kalsin = (_, e) => e.Cancel = e.CloseReason == CloseReason.ApplicationExitCall;
+            o.UI(() => o.Pencere.FormClosing += kalsin);
             try
             {
-                bool kaldirildi = false;
-                Thread isParcacigi = Calistir(() => kaldirildi = Kurulum.Kaldir(null));
+                var sohbet = o.SohbetSayfasi;
+                o.Pencere.BeginInvoke(new Action(() => sohbet.SayfadanGonder("{\"uygulama\":{\"islem\":\"kaldir\"}}")));
                 Form pencere = Bul(f => f is KaldirmaPenceresi);
                 pencere.Invoke(new Action(() =>
                 {
@@ -88,19 +92,21 @@ namespace TelroDex.Testler
                 // "TelroDex kaldırıldı." iletisi.
                 Form bilgi = Bul(f => f != pencere && !(f is AnaPencere) && f.Visible);
                 bilgi.Invoke(new Action(bilgi.Close));
-                Assert.True(isParcacigi.Join(10000));
-                Assert.True(kaldirildi);
+                o.Bekle(() => Directory.Exists(Yapilandirma.AyarKlasoru), 10, arayuzde: false);
 
                 o.Bekle(() => !Directory.Exists(Kurulum.Klasor) && !File.Exists(gunluk), 20, arayuzde: false);
                 Assert.False(Directory.Exists(Yapilandirma.AyarKlasoru));
+                Assert.Equal(new[] { "opencode" }, Directory.GetDirectories(Yapilandirma.YerelVeriKlasoru).Select(Path.GetFileName));
                 Assert.Null(Kurulum.KuruluSurum);
                 Assert.False(AnahtarKasasi.KayitliMi);
                 Assert.True(OpenCodeKurucu.KuruluMu);
             }
             finally
             {
+                o.UI(() => o.Pencere.FormClosing -= kalsin);
                 if (apiAnahtari != null) AnahtarKasasi.Yaz(apiAnahtari, kullanici, "TelroDex:api-anahtari");
                 Tercihler.Kaydet();
+                Gomulu.Cikar();
             }
         }
     }
