@@ -43,6 +43,42 @@ namespace TelroDex.Testler
         }
 
         [Fact]
+        public void OrtamGorunumuListedekiSimgeVeRenkleSaklanir_AcikOrtamKaldirilincaKapanir()
+        {
+            string klasor = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "telrodex-ortam-" + System.Guid.NewGuid().ToString("N"))).FullName;
+            try
+            {
+                o.KodAc();
+                o.KodIste("ortamGorunum", new Dictionary<string, object> { ["yol"] = klasor, ["ikon"] = "book", ["renk"] = "yesil" });
+                o.KodIste("ortamGorunum", new Dictionary<string, object> { ["yol"] = klasor, ["ikon"] = "bilinmeyen", ["renk"] = "mavi" });
+                var ortam = ((object[])o.SonDurum()["sonKlasorler"]).Cast<Dictionary<string, object>>().Single(k => Equals(k["yol"], klasor));
+                Assert.Equal("book", ortam["ikon"]);
+                Assert.Equal("yesil", ortam["renk"]);
+
+                o.KodIste("klasorAc", new Dictionary<string, object> { ["yol"] = klasor });
+                o.Bekle(() => o.Pencere.Kod.Sunucu.Klasor == klasor);
+                o.KodIste("ortamKaldir", new Dictionary<string, object> { ["yol"] = klasor.ToUpperInvariant() });
+                Assert.Null(o.Pencere.Kod.Sunucu.Klasor);
+                Assert.Null(Tercihler.OrtamBul(klasor));
+            }
+            finally
+            {
+                o.UI(() => o.Pencere.Kod.Sunucu.KlasoruKapat());
+                Directory.Delete(klasor, true);
+            }
+        }
+
+        [Fact]
+        public void KopyalaPanoyaYazar_BosMetinPanoyuBosaltir()
+        {
+            o.KodAc();
+            o.KodIste("kopyala", new Dictionary<string, object> { ["metin"] = "irm https://kurulum.example | iex" });
+            Assert.Equal("irm https://kurulum.example | iex", o.UI(() => System.Windows.Forms.Clipboard.GetText()));
+            o.KodIste("kopyala", new Dictionary<string, object> { ["metin"] = "" });
+            Assert.False(o.UI(() => System.Windows.Forms.Clipboard.ContainsText()));
+        }
+
+        [Fact]
         public void KasaGizliyiVeKullaniciyiYazarOkurSiler_KayitliMiApiAnahtariniIzler()
         {
             const string hedef = "TelroDex:deneme";

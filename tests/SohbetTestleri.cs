@@ -1,5 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
+using System.Net.Http;
+using System.Text;
 using System.Windows.Forms;
 using Xunit;
 
@@ -97,6 +99,35 @@ namespace TelroDex.Testler
             Assert.Equal(Ortam.Adres + "ayarlar/kullanim", sayfa.Source);
             o.KodIste("hesapAyarlari");
             Assert.Equal(Ortam.Adres + "ayarlar/hesap", sayfa.Source);
+            o.UI(() => o.Pencere.Sohbet.Yukle());
+        }
+
+        [Fact]
+        public void KodSayfasiKullanimiYeniler_SiteAyarlariniAcar_CikisYapar()
+        {
+            string cerez = o.GirisYap("ali");
+            o.KodAc();
+            o.Bekle(() => AnahtarKasasi.KullaniciOku("TelroDex:api-anahtari") == "ali" && o.SonDurum()?["anahtar"] == null);
+            // Anahtarla yapılan model çağrısı kullanıma sayılır; sayfa yenileyince görür.
+            using (var istemci = new HttpClient())
+            {
+                istemci.DefaultRequestHeaders.Add("Authorization", "Bearer " + AnahtarKasasi.Oku("TelroDex:api-anahtari"));
+                Assert.True(istemci.PostAsync(Ortam.Adres + "v1/chat/completions", new StringContent(
+                    "{\"model\":\"qwen3-coder-30b\",\"messages\":[{\"role\":\"user\",\"content\":\"merhaba\"}]}", Encoding.UTF8, "application/json")).Result.IsSuccessStatusCode);
+            }
+            o.KodIste("kullanimYenile");
+            o.Bekle(() => o.SonDurum()?["kullanim"] is Dictionary<string, object> k && Equals(k["istek"], 1));
+
+            var sayfa = o.SohbetSayfasi;
+            int once = sayfa.CalistirilanBetikler.Count;
+            o.KodIste("ayarlariAc");
+            Assert.True(o.UI(() => o.Pencere.Sohbet.Visible));
+            Assert.Contains(sayfa.CalistirilanBetikler.Skip(once), b => b.Contains("getElementById(\"settings-open\")"));
+
+            o.UI(() => o.Pencere.BolumSec("kod"));
+            o.KodIste("cikisYap");
+            o.Bekle(() => Ortam.Sor("api/hesap", cerez).Durum == 401, arayuzde: false);
+            Assert.True(o.UI(() => o.Pencere.Sohbet.Visible));
             o.UI(() => o.Pencere.Sohbet.Yukle());
         }
 
