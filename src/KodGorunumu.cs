@@ -588,11 +588,12 @@ namespace TelroDex
             string konum = Json.Metin(ileti, "konum");
             if (string.IsNullOrEmpty(konum) || !Directory.Exists(konum)) konum = klasor;
             // Komutun sonunda geçerli konum da yazdırılır: arayüz konsolda yapılan cd'yi de yansıtır. Çıkış kodu
-            // komutunkidir: son programın kodu, son deyim başarısızsa 1.
+            // komutunkidir: son programın kodu, son deyim başarısızsa 1. exit biçimlendiricinin tuttuğu çıktıyı
+            // (Get-Location'ın tablosu gibi) keserdi; kod SetShouldExit ile verilir.
             string tam = "[Console]::OutputEncoding = [Text.Encoding]::UTF8; $ProgressPreference = 'SilentlyContinue'; "
                 + "Set-Location -LiteralPath '" + konum.Replace("'", "''") + "'\n" + komut
                 + "\n$__kod = if ($?) { 0 } elseif ($LASTEXITCODE) { $LASTEXITCODE } else { 1 }"
-                + "\nWrite-Output ('" + KonumIsareti + "' + (Get-Location).Path); exit $__kod";
+                + "\nWrite-Output ('" + KonumIsareti + "' + (Get-Location).Path); $host.SetShouldExit($__kod)";
             var psi = new ProcessStartInfo("powershell.exe",
                 "-NoProfile -NonInteractive -ExecutionPolicy Bypass -OutputFormat Text -EncodedCommand " +
                 Convert.ToBase64String(Encoding.Unicode.GetBytes(tam)))

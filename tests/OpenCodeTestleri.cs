@@ -128,6 +128,10 @@ namespace TelroDex.Testler
             Assert.Matches("^\\s*Get-Item: [^\u001b]*Cannot find path '[^']*yok.txt' because it does not exist.$", (string)sonuc["cikti"]);
             Assert.Equal(1, sonuc["kod"]);
             Assert.Equal(2, Komut("ls /olmayan")["kod"]);
+            string ust = Path.GetDirectoryName(klasor);
+            sonuc = Komut("cd ..; Get-Location");
+            Assert.Contains(ust, (string)sonuc["cikti"]);
+            Assert.Equal(ust, sonuc["konum"]);
         }
 
         [Fact]
