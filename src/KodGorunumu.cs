@@ -545,7 +545,7 @@ namespace TelroDex
                         try
                         {
                             OpenCodeSunucusu.Yanit cevap = await Sunucu.Istek(yontem, yol, govde);
-                            object cozulen = Json.Oku(cevap.Govde) ?? cevap.Govde;
+                            object cozulen = yol.StartsWith("/api/fs/read/", StringComparison.Ordinal) && yontem == "GET" ? cevap.Govde : Json.Oku(cevap.Govde) ?? cevap.Govde;
                             if (cevap.Govde.Length == 0) cozulen = "";
                             Yanitla(id, new Dictionary<string, object> { ["durum"] = cevap.Durum, ["veri"] = cozulen });
                         }

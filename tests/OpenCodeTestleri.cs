@@ -67,6 +67,9 @@ namespace TelroDex.Testler
             Assert.Contains(Ortam.Iletiler(o.KodSayfasi), m => m.ContainsKey("ileti") && Equals(((Dictionary<string, object>)m["ileti"])["tur"], "olay"));
             var kullanim = Json.Nesne(Ortam.Sor("api/kullanim", cerez).Govde);
             Assert.True((int)kullanim["istek"] > 0);
+            File.WriteAllText(Path.Combine(klasor, "ayar.json"), "{\"a\":1}");
+            var okunan = (Dictionary<string, object>)o.KodIste("istek", new Dictionary<string, object> { ["yol"] = "/api/fs/read/ayar.json" }, 300)["sonuc"];
+            Assert.Equal("{\"a\":1}", okunan["veri"]);
 
             int once = SunucuDurumlari().Count;
             o.KodIste("yenidenBaslat");
