@@ -422,7 +422,7 @@ namespace TelroDex
         {
             // Calls from menus or shortcuts before Baslat finishes are ignored, since the views
             // don't exist yet.
-            if (Sohbet == null) return;
+            if (Sohbet == null || Kod == null) return;
             if (girisModu && ad == "kod") return;
             // Any name other than "kod" selects chat.
             bolum = ad == "kod" ? "kod" : "sohbet";
@@ -512,7 +512,7 @@ namespace TelroDex
             foreach (Tercihler.SonKlasor k in liste)
             {
                 var o = new ToolStripMenuItem(k.Yol);
-                o.Click += delegate { BolumSec("kod"); Kod.KlasorAc(k.Yol); };
+                o.Click += delegate { BolumSec("kod"); Kod?.KlasorAc(k.Yol); };
                 son.DropDownItems.Add(o);
             }
             Tema.MenuyuBoya(son.DropDown);

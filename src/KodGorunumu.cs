@@ -156,22 +156,24 @@ namespace TelroDex
         public async Task AnahtarHazirla(bool zorla = false)
         {
             if (anahtarSuruyor || pencere.Sohbet == null) return;
+            anahtarSuruyor = true;
             hesap = await pencere.Sohbet.HesapBilgisi();
             AyarlariGonder();
             KullanimYenile();
             string kullanici = await pencere.Sohbet.OturumKullanicisi();
             if (kullanici == null)
             {
+                anahtarSuruyor = false;
                 anahtarDurumu = AnahtarKasasi.KayitliMi ? null : "giris-yok";
                 AyarlariGonder();
                 return;
             }
             if (!zorla && AnahtarKasasi.KayitliMi && AnahtarKasasi.KullaniciOku("TelroDex:api-anahtari") == kullanici)
             {
+                anahtarSuruyor = false;
                 if (anahtarDurumu != null) { anahtarDurumu = null; AyarlariGonder(); }
                 return;
             }
-            anahtarSuruyor = true;
             anahtarDurumu = "hazirlaniyor";
             anahtarIletisi = null;
             AyarlariGonder();

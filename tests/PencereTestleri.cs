@@ -39,6 +39,24 @@ namespace TelroDex.Testler
             Tus(Keys.Control | Keys.D1);
             Assert.True(o.UI(() => o.Pencere.Sohbet.Visible && !o.Pencere.Kod.Visible));
             Assert.Equal("sohbet", Tercihler.Oku().SonBolum);
+
+            // Açılış görünümleri kurmadan menüden son ortam, Sohbet hazırlanırken Kod seçilirse yok sayılır.
+            string klasor = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "erken-proje")).FullName;
+            Tercihler.SonKlasorEkle(klasor);
+            o.UI(() =>
+            {
+                var erken = new AnaPencere();
+                var menu = (ContextMenuStrip)typeof(AnaPencere).GetField("menu", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(erken);
+                var son = menu.Items.OfType<ToolStripMenuItem>().Single(m => m.Text == "Son çalışma ortamları");
+                typeof(AnaPencere).GetMethod("SonKlasorleriDoldur", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(erken, new object[] { son });
+                son.DropDownItems.Cast<ToolStripItem>().Single(m => m.Text == klasor).PerformClick();
+                typeof(AnaPencere).GetProperty("Sohbet").SetValue(erken, new SohbetGorunumu(erken, null));
+                erken.BolumSec("kod");
+                Assert.True(erken.Sohbet.Visible && erken.Kod == null);
+                erken.Dispose();
+            });
+            Tercihler.OrtamKaldir(klasor);
+            Assert.Equal("sohbet", Tercihler.Oku().SonBolum);
         }
 
         [Fact]
