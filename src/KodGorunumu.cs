@@ -305,11 +305,11 @@ namespace TelroDex
 
         private static string GorecliZaman(DateTime utc)
         {
-            TimeSpan kat = DateTime.UtcNow - utc;
-            if (kat.TotalMinutes < 1) return "şimdi";
-            if (kat.TotalHours < 1) return ((int)kat.TotalMinutes) + " dk önce";
-            if (kat.TotalDays < 1) return ((int)kat.TotalHours) + " sa önce";
-            if (kat.TotalDays < 30) return ((int)kat.TotalDays) + " gün önce";
+            TimeSpan gecen = DateTime.UtcNow - utc;
+            if (gecen.TotalMinutes < 1) return "şimdi";
+            if (gecen.TotalHours < 1) return ((int)gecen.TotalMinutes) + " dk önce";
+            if (gecen.TotalDays < 1) return ((int)gecen.TotalHours) + " sa önce";
+            if (gecen.TotalDays < 30) return ((int)gecen.TotalDays) + " gün önce";
             return utc.ToLocalTime().ToString("d.MM.yyyy");
         }
 
@@ -360,9 +360,9 @@ namespace TelroDex
                 return;
             }
             object id;
-            object dnd;
-            if (!zarf.TryGetValue("id", out id) || !zarf.TryGetValue("ileti", out dnd) || !(dnd is Dictionary<string, object>)) return;
-            Dictionary<string, object> ileti = (Dictionary<string, object>)dnd;
+            object ham;
+            if (!zarf.TryGetValue("id", out id) || !zarf.TryGetValue("ileti", out ham) || !(ham is Dictionary<string, object>)) return;
+            Dictionary<string, object> ileti = (Dictionary<string, object>)ham;
             string islem = Json.Metin(ileti, "islem");
             try
             {
@@ -377,11 +377,11 @@ namespace TelroDex
                         AnahtarHazirla();
                         break;
                     case "anahtarHazirla":
-                        Yanitla(id, (object)true);
+                        Yanitla(id, true);
                         AnahtarHazirla(true);
                         break;
                     case "girisYap":
-                        Yanitla(id, (object)true);
+                        Yanitla(id, true);
                         pencere.BolumSec("sohbet");
                         pencere.Sohbet.GirisSayfasi();
                         break;
@@ -391,10 +391,10 @@ namespace TelroDex
                     case "gizlilikOnayla":
                         Tercihler.Deger.GizlilikOnayi = true;
                         Tercihler.Kaydet();
-                        Yanitla(id, (object)true);
+                        Yanitla(id, true);
                         break;
                     case "opencodeKur":
-                        Yanitla(id, (object)true);
+                        Yanitla(id, true);
                         await OpenCodeKurucu.Kur();
                         Sunucu.IkiliBul();
                         AyarlariGonder();
@@ -404,27 +404,27 @@ namespace TelroDex
                         Yanitla(id, DurumBilgisi());
                         break;
                     case "klasorSec":
-                        Yanitla(id, (object)true);
+                        Yanitla(id, true);
                         KlasorSec();
                         break;
                     case "klasorAc":
-                        Yanitla(id, (object)true);
+                        Yanitla(id, true);
                         string hedef = Json.Metin(ileti, "yol");
                         if (hedef != null) KlasorAc(hedef);
                         break;
                     case "yenidenBaslat":
-                        Yanitla(id, (object)true);
+                        Yanitla(id, true);
                         if (Sunucu.Klasor != null) Sunucu.Baslat(Sunucu.Klasor);
                         break;
                     case "ortamGorunum":
                         string ikon = Json.Metin(ileti, "ikon");
-                        string ad = Json.Metin(ileti, "renk");
+                        string renk = Json.Metin(ileti, "renk");
                         string[] ikonlar = { "monitor", "folder", "book", "camera", "image", "play", "mic", "code", "chat", "users", "chart", "globe", "file" };
                         string[] renkler = { "gri", "kirmizi", "turuncu", "sari", "yesil", "mavi", "mor", "pembe" };
                         string yolOrtam = Json.Metin(ileti, "yol");
-                        if (yolOrtam != null && ikonlar.Contains(ikon) && renkler.Contains(ad))
-                            Tercihler.OrtamGorunumu(yolOrtam, ikon, ad);
-                        Yanitla(id, (object)true);
+                        if (yolOrtam != null && ikonlar.Contains(ikon) && renkler.Contains(renk))
+                            Tercihler.OrtamGorunumu(yolOrtam, ikon, renk);
+                        Yanitla(id, true);
                         AyarlariGonder();
                         break;
                     case "ortamKaldir":
@@ -435,41 +435,41 @@ namespace TelroDex
                                 Sunucu.KlasoruKapat();
                             Tercihler.OrtamKaldir(kaldirilan);
                         }
-                        Yanitla(id, (object)true);
+                        Yanitla(id, true);
                         AyarlariGonder();
                         break;
                     case "ortamKullanildi":
                         // Açık çalışma klasörü son kullanılanlara eklenir.
                         if (Sunucu.Klasor != null) Tercihler.SonKlasorEkle(Sunucu.Klasor);
-                        Yanitla(id, (object)true);
+                        Yanitla(id, true);
                         AyarlariGonder();
                         break;
                     case "kullanimYenile":
-                        Yanitla(id, (object)true);
+                        Yanitla(id, true);
                         KullanimYenile();
                         break;
                     case "kullanimAc":
-                        Yanitla(id, (object)true);
+                        Yanitla(id, true);
                         pencere.BolumSec("sohbet");
                         pencere.Sohbet.AyarlarBolumu("kullanim");
                         break;
                     case "siteAyarlari":
-                        Yanitla(id, (object)true);
+                        Yanitla(id, true);
                         pencere.Komut("ayarlar");
                         break;
                     case "hesapAyarlari":
-                        Yanitla(id, (object)true);
+                        Yanitla(id, true);
                         pencere.BolumSec("sohbet");
                         pencere.Sohbet.HesapAyarlari();
                         break;
                     case "cikisYap":
-                        Yanitla(id, (object)true);
+                        Yanitla(id, true);
                         pencere.BolumSec("sohbet");
                         pencere.Sohbet.CikisYap();
                         break;
                     case "klasorKapat":
                         Sunucu.KlasoruKapat();
-                        Yanitla(id, (object)true);
+                        Yanitla(id, true);
                         break;
                     case "modelSec":
                         string model = Json.Metin(ileti, "model");
@@ -478,7 +478,7 @@ namespace TelroDex
                             Tercihler.Deger.VarsayilanModel = model;
                             Tercihler.Kaydet();
                         }
-                        Yanitla(id, (object)true);
+                        Yanitla(id, true);
                         break;
                     case "githubKaydet":
                         // Jeton girildiyse doğrulanıp kasaya yazılır; boşsa kayıtlı jeton kalır.
@@ -517,27 +517,27 @@ namespace TelroDex
                         string acilacak = Json.Metin(ileti, "yol");
                         if (acilacak != null && Directory.Exists(acilacak))
                             Process.Start("explorer.exe", "\"" + Path.GetFullPath(acilacak) + "\"");
-                        Yanitla(id, (object)true);
+                        Yanitla(id, true);
                         break;
                     case "kopyala":
                         string metin = Json.Metin(ileti, "metin") ?? "";
                         if (metin.Length > 0) Clipboard.SetText(metin);
                         else Clipboard.Clear();
-                        Yanitla(id, (object)true);
+                        Yanitla(id, true);
                         break;
                     case "ayarlariAc":
-                        Yanitla(id, (object)true);
+                        Yanitla(id, true);
                         pencere.Komut("ayarlar");
                         break;
                     case "adresAc":
                         Uri hedefAdres;
                         if (Uri.TryCreate(Json.Metin(ileti, "adres"), UriKind.Absolute, out hedefAdres) && hedefAdres.Scheme == "https")
                             AnaPencere.Ac(hedefAdres.AbsoluteUri);
-                        Yanitla(id, (object)true);
+                        Yanitla(id, true);
                         break;
                     case "calisiyor":
                         Calisiyor = Json.Mantik(ileti, "deger");
-                        Yanitla(id, (object)true);
+                        Yanitla(id, true);
                         break;
                     case "istek":
                         string yontem = (Json.Metin(ileti, "yontem") ?? "GET").ToUpperInvariant();
