@@ -24,7 +24,7 @@ namespace TelroDex
         public KodGorunumu Kod { get; private set; }
 
         private const int WM_NCCALCSIZE = 0x0083;
-        private const int WM_NCHITTEST = 0x0084;
+        internal const int WM_NCHITTEST = 0x0084;
         private const int HTCLIENT = 1;
         private const int HTCAPTION = 2;
         private const int HTTOP = 12;
@@ -49,7 +49,7 @@ namespace TelroDex
         private readonly PencereDugmesi kapat = new PencereDugmesi(PencereDugmesi.Tur.Kapat);
         private readonly SurumEtiketi surum = new SurumEtiketi();
         private readonly GuncellemeBalonu balon = new GuncellemeBalonu();
-        private Microsoft.Web.WebView2.Core.CoreWebView2Environment ortam;
+        private CoreWebView2Environment ortam;
         private readonly Panel icerik = new Panel { Dock = DockStyle.Fill };
         private readonly BolumSecici secici = new BolumSecici();
         private readonly SimgeDugme menuDugmesi = new SimgeDugme("\uE712", "Menü");
@@ -132,7 +132,7 @@ namespace TelroDex
         public Dictionary<string, object> UygulamaDurumu()
         {
             var bekleyen = Guncelleme.Bekleyen;
-            var d = new Dictionary<string, object>
+            return new Dictionary<string, object>
             {
                 { "surum", Yapilandirma.Surum },
                 { "otomatik", Tercihler.Deger.OtomatikGuncelle },
@@ -141,7 +141,6 @@ namespace TelroDex
                 { "ileti", guncellemeIletisi },
                 { "kurulu", Kurulum.KuruluYerdenMi }
             };
-            return d;
         }
 
         private void UygulamaDurumunuGonder()
@@ -188,7 +187,7 @@ namespace TelroDex
             if (bilgi == null)
             {
                 GuncellemeDurumu("hata", "Sürüm bilgisine ulaşılamadı. İnternet bağlantını denetle.");
-                if (elle) { if (balonla) balon.Bagla(this, surum); if (balonla) balon.Bilgi("Denetlenemedi", "Sürüm bilgisine ulaşılamadı. İnternet bağlantını denetle."); }
+                if (elle && balonla) { balon.Bagla(this, surum); balon.Bilgi("Denetlenemedi", "Sürüm bilgisine ulaşılamadı. İnternet bağlantını denetle."); }
                 return;
             }
             // The "guncel" state is set only when no update is waiting. With one waiting, the
@@ -219,7 +218,7 @@ namespace TelroDex
                 // manual check leaves the choice to the user.
                 if (!elle && Tercihler.Deger.OtomatikGuncelle) await SimdiGuncelle();
             }
-            else if (elle) { if (balonla) { balon.Bagla(this, surum); balon.Guncel(); } }
+            else if (elle && balonla) { balon.Bagla(this, surum); balon.Guncel(); }
         }
 
         private async Task SimdiGuncelle()
@@ -340,7 +339,7 @@ namespace TelroDex
                 base.WndProc(ref m);
                 // Hits the default handling already places on a border (sides, bottom) are kept.
                 // Only client hits are turned into top-resize or caption hits.
-                if ((int)(IntPtr)m.Result != HTCLIENT) return;
+                if ((int)m.Result != HTCLIENT) return;
                 long x = m.LParam.ToInt64();
                 // The screen point is packed into LParam as two signed 16-bit values. The short
                 // casts keep negative coordinates on monitors left of or above the primary one.
@@ -373,7 +372,7 @@ namespace TelroDex
                 ortam = await CoreWebView2Environment.CreateAsync(null,
                     Path.Combine(Yapilandirma.YerelVeriKlasoru, "WebView2"), secenek);
             }
-            catch (Microsoft.Web.WebView2.Core.WebView2RuntimeNotFoundException)
+            catch (WebView2RuntimeNotFoundException)
             {
                 if (MessageBox.Show(this, "Bu bilgisayarda Microsoft Edge WebView2 bileşeni yok. TelroDex onunla çalışır.\n\nİndirme sayfası açılsın mı?", "TelroDex", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) == DialogResult.Yes)
                     Ac("https://developer.microsoft.com/microsoft-edge/webview2/");

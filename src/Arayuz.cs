@@ -87,8 +87,8 @@ namespace TelroDex
                 if (secildi || kimlik == uzerinde)
                 {
                     using GraphicsPath yol = Yuvarlak(r, 6f * olcek);
-                    using var tur = new SolidBrush(secildi ? Tema.Yuzey : Tema.Secili);
-                    g.FillPath(tur, yol);
+                    using var dolgu = new SolidBrush(secildi ? Tema.Yuzey : Tema.Secili);
+                    g.FillPath(dolgu, yol);
                 }
 
                 Color metin = secildi ? Tema.Yazi : Tema.Soluk;
@@ -278,7 +278,7 @@ namespace TelroDex
             // the parent window, so dragging, double-click maximize and edge resizing are handled
             // there. Without it, clicks on the bar would stop here and the borderless window could
             // not be moved.
-            if (m.Msg == 0x0084) // WM_NCHITTEST: saydam say, ileti alttaki pencereye gitsin.
+            if (m.Msg == AnaPencere.WM_NCHITTEST) // saydam say, ileti alttaki pencereye gitsin.
             {
                 m.Result = (IntPtr)(-1);
                 return;
@@ -315,7 +315,7 @@ namespace TelroDex
         {
             // Same as the title bar: the logo reports itself transparent so a drag or double-click
             // on it acts on the window beneath, never on this control.
-            if (m.Msg == 0x0084)
+            if (m.Msg == AnaPencere.WM_NCHITTEST)
             {
                 m.Result = (IntPtr)(-1);
                 return;
@@ -408,8 +408,8 @@ namespace TelroDex
             }
 
             // Adın sonuna, yazının alt çizgisi hizasında vurgu renginde kısa bir çizgi.
-            using var firar = new SolidBrush(Tema.Vurgu);
-            g.FillRectangle(firar, x + (int)(2 * olcek), metinY + boy.Height - (int)(4 * olcek),
+            using var vurgu = new SolidBrush(Tema.Vurgu);
+            g.FillRectangle(vurgu, x + (int)(2 * olcek), metinY + boy.Height - (int)(4 * olcek),
                 (int)(7 * olcek), Math.Max(2, (int)(2 * olcek)));
         }
 
