@@ -82,11 +82,11 @@ namespace TelroDex
         }
 
         /// <summary>
-        /// O is the scale factor for the current DPI: 1.0 at 96 DPI and 1.5 at 144 DPI, where the 9
-        /// px arrow height becomes 13.
+        /// Olcek is the scale factor for the current DPI: 1.0 at 96 DPI and 1.5 at 144 DPI, where the
+        /// 9 px arrow height becomes 13.
         /// </summary>
-        private float O { get { return Tema.Dpi(this) / 96f; } }
-        private int OkYuksekligi { get { return (int)(9 * O); } }
+        private float Olcek { get { return Tema.Dpi(this) / 96f; } }
+        private int OkYuksekligi { get { return (int)(9 * Olcek); } }
 
         /// <summary>
         /// Mixes the two colours linearly and drops alpha. With oran 0.1, a red channel of 40 mixed
@@ -192,7 +192,7 @@ namespace TelroDex
         public void Yerlestir()
         {
             if (Parent == null) return;
-            var o = O;
+            var o = Olcek;
             var ok = OkYuksekligi;
             var en = (int)(340 * o);
             var pay = (int)(16 * o);
@@ -231,7 +231,7 @@ namespace TelroDex
             if (guncelle.Visible || yenilikler.Visible)
             {
                 y += (int)(14 * o);
-                var dugmeY = (int)(32 * o);
+                var dugmeYuksekligi = (int)(32 * o);
                 var sag = en - pay;
                 // Buttons are placed from right to left, so "Şimdi güncelle" stays at the right
                 // edge and "Neler yeni?" sits 8 px to its left.
@@ -239,15 +239,15 @@ namespace TelroDex
                 {
                     var en2 = guncelle.TercihEdilenGenislik;
                     sag -= en2;
-                    guncelle.SetBounds(sag, y, en2, dugmeY);
+                    guncelle.SetBounds(sag, y, en2, dugmeYuksekligi);
                     sag -= (int)(8 * o);
                 }
                 if (yenilikler.Visible)
                 {
                     var en2 = yenilikler.TercihEdilenGenislik;
-                    yenilikler.SetBounds(sag - en2, y, en2, dugmeY);
+                    yenilikler.SetBounds(sag - en2, y, en2, dugmeYuksekligi);
                 }
-                y += dugmeY;
+                y += dugmeYuksekligi;
             }
             y += pay;
 
@@ -256,31 +256,30 @@ namespace TelroDex
             Size = new Size(en, y);
 
             var host = Parent;
-            var ank = (int)(12 * o);
+            var kenar = (int)(12 * o);
             Point capaKonumu;
             if (capa == null || sahip == null)
             {
-                var panelin = host as AnaPencere;
+                var pencere = host as AnaPencere;
                 // This fallback is used before Bagla has run. Outside an AnaPencere host a title
                 // height of 44 is assumed.
-                capaKonumu = new Point(host.ClientSize.Width - (int)(60 * o), (panelin != null ? panelin.BaslikYuksekligi : 44) - 4);
+                capaKonumu = new Point(host.ClientSize.Width - (int)(60 * o), (pencere != null ? pencere.BaslikYuksekligi : 44) - 4);
             }
             else
             {
                 capaKonumu = host.PointToClient(capa.PointToScreen(
                     capa is SurumEtiketi etiket ? etiket.CikintiNoktasi : new Point(capa.Width / 2, capa.Height)));
             }
-            // The balloon is centred on the anchor but kept ank px inside both edges of the host.
+            // The balloon is centred on the anchor but kept kenar px inside both edges of the host.
             // The left limit wins when the host is narrower than the balloon.
-            var sol = Math.Min(host.ClientSize.Width - en - ank, capaKonumu.X - en / 2);
-            sol = Math.Max(ank, sol);
+            var sol = Math.Min(host.ClientSize.Width - en - kenar, capaKonumu.X - en / 2);
+            sol = Math.Max(kenar, sol);
             Location = new Point(sol, capaKonumu.Y + (int)(2 * o));
             // The arrow tip follows the anchor but is held at least 20 px (scaled) from either
             // end, clear of the 10 px corner arcs.
             okX = Math.Max((int)(20 * o), Math.Min(en - (int)(20 * o), capaKonumu.X - sol));
 
-            var sekil = Sekil(new RectangleF(0, 0, Width, Height), 0);
-            using (sekil)
+            using (var sekil = Sekil(new RectangleF(0, 0, Width, Height), 0))
             {
                 // The Region clips the panel to the balloon and arrow outline; it is rebuilt on
                 // every layout because okX and the size change.
@@ -296,7 +295,7 @@ namespace TelroDex
         /// </summary>
         private GraphicsPath Sekil(RectangleF r, float iceri)
         {
-            var o = O;
+            var o = Olcek;
             float ok = OkYuksekligi;
             var cap = 10 * o * 2;
             var okYari = 9 * o;
@@ -340,8 +339,8 @@ namespace TelroDex
         {
             base.OnPaint(e);
             e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
-            using (var kalem = new Pen(Tema.Vurgu, 1.5f * O))
-            using (var s = Sekil(new RectangleF(0, 0, Width, Height), 0.75f * O))
+            using (var kalem = new Pen(Tema.Vurgu, 1.5f * Olcek))
+            using (var s = Sekil(new RectangleF(0, 0, Width, Height), 0.75f * Olcek))
                 e.Graphics.DrawPath(kalem, s);
         }
     }
