@@ -271,14 +271,13 @@ internal static class Kurulum
     // Kisayolu WScript.Shell uzerinden olusturuyoruz.
     private static void Kisayol(string yol)
     {
-        var kabuk = Type.GetTypeFromProgID("WScript.Shell")!;
-        var shell = Activator.CreateInstance(kabuk)!;
+        var kabukTuru = Type.GetTypeFromProgID("WScript.Shell")!;
+        var kabuk = Activator.CreateInstance(kabukTuru)!;
         try
         {
             // CreateShortcut is called through reflection on the COM type, then the returned
             // object is used late-bound.
-            var kisayolNesnesi = kabuk.InvokeMember("CreateShortcut", System.Reflection.BindingFlags.InvokeMethod, null, shell, new object[] { yol });
-            dynamic kisayol = kisayolNesnesi;
+            dynamic kisayol = kabukTuru.InvokeMember("CreateShortcut", System.Reflection.BindingFlags.InvokeMethod, null, kabuk, new object[] { yol });
             kisayol.TargetPath = Exe;
             kisayol.WorkingDirectory = Klasor;
             kisayol.IconLocation = $"{Exe},0";
@@ -288,7 +287,7 @@ internal static class Kurulum
         }
         finally
         {
-            Marshal.FinalReleaseComObject(shell);
+            Marshal.FinalReleaseComObject(kabuk);
         }
     }
 
@@ -387,7 +386,7 @@ internal static class Kurulum
     /// <returns>Kaldırma gerçekten yapıldıysa true; kullanıcı vazgeçtiyse false.</returns>
     public static bool Kaldir(IWin32Window? sahip)
     {
-        string T(string yol) => "\"" + yol + "\"";
+        string Tirnak(string yol) => "\"" + yol + "\"";
 
         bool openCodeKaldir;
         bool gecmisiSil;
@@ -456,17 +455,17 @@ internal static class Kurulum
         // The ping to loopback with -n 3 sends three echoes about a second apart, so rmdir starts
         // roughly two seconds later, after this process has exited and released its exe; the
         // running exe cannot delete its own folder.
-        var komut = $"/d /c ping 127.0.0.1 -n 3 > nul & rmdir /s /q {T(Klasor)} & rmdir /s /q {T(Yapilandirma.AyarKlasoru)}";
+        var komut = $"/d /c ping 127.0.0.1 -n 3 > nul & rmdir /s /q {Tirnak(Klasor)} & rmdir /s /q {Tirnak(Yapilandirma.AyarKlasoru)}";
 
         if (openCodeKaldir)
         {
-            komut += $" & rmdir /s /q {T(yerelVeri)}";
+            komut += $" & rmdir /s /q {Tirnak(yerelVeri)}";
         }
         else
         {
             // OpenCode (yerel veri altindaki opencode klasoru) kalsin; geri kalan her sey silinir.
-            komut += $" & (for /d %D in ({T(Path.Combine(yerelVeri, "*"))}) do @if /i not \"%~nxD\"==\"opencode\" rmdir /s /q \"%D\")" +
-                     $" & del /f /q {T(Path.Combine(yerelVeri, "*.*"))} >nul 2>&1";
+            komut += $" & (for /d %D in ({Tirnak(Path.Combine(yerelVeri, "*"))}) do @if /i not \"%~nxD\"==\"opencode\" rmdir /s /q \"%D\")" +
+                     $" & del /f /q {Tirnak(Path.Combine(yerelVeri, "*.*"))} >nul 2>&1";
         }
 
         // OpenCode ile birlikte istenirse onun kullanici klasorundeki gecmisi de silinir.
@@ -474,7 +473,7 @@ internal static class Kurulum
         {
             foreach (var gecmis in OpenCodeGecmisKlasorleri)
             {
-                komut += $" & rmdir /s /q {T(gecmis)}";
+                komut += $" & rmdir /s /q {Tirnak(gecmis)}";
             }
         }
 
@@ -530,7 +529,7 @@ internal sealed class KaldirmaPenceresi : Form
         CancelButton = vazgec;
 
         var baslik = new Label { AutoSize = true, Text = "TelroDex bu bilgisayardan kaldırılsın mı?", Font = Tema.Yazitipi(13, FontStyle.Bold) };
-        var sahip = new Label
+        var aciklama = new Label
         {
             AutoSize = true,
             MaximumSize = new Size(432, 0),
@@ -545,7 +544,7 @@ internal sealed class KaldirmaPenceresi : Form
             "Bu bilgisayarda ayrıca kendi kurduğun bir OpenCode varsa onun geçmişi de silinir.";
 
         baslik.Location = new Point(24, 22);
-        sahip.Location = new Point(24, 58);
+        aciklama.Location = new Point(24, 58);
         openCode.Location = new Point(24, 112);
         gecmis.Location = new Point(44, 142);
         gecmisNot.Location = new Point(62, 168);
@@ -555,7 +554,7 @@ internal sealed class KaldirmaPenceresi : Form
         vazgec.SetBounds(ClientSize.Width - 24 - 110 - 8 - 100, ClientSize.Height - 24 - 34, 100, 34);
         kaldir.SetBounds(ClientSize.Width - 24 - 110, ClientSize.Height - 24 - 34, 110, 34);
 
-        Controls.AddRange(new Control[] { baslik, sahip, openCode, gecmis, gecmisNot, vazgec, kaldir });
+        Controls.AddRange(new Control[] { baslik, aciklama, openCode, gecmis, gecmisNot, vazgec, kaldir });
 
         foreach (var dugme in new[] { kaldir, vazgec })
         {

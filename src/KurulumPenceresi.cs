@@ -57,8 +57,6 @@ internal sealed class KurulumPenceresi : Form
         if (guncelleme)
             masaustu.Checked = System.IO.File.Exists(System.IO.Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "TelroDex.lnk"));
-        // Fixed at 1 here; DPI scaling is left to AutoScaleMode.Dpi.
-        var oran = 1.0f;
         simge.SetBounds(24, 24, 56, 56);
         baslik.Location = new Point(96, 24);
         aciklama.Location = new Point(98, 62);
@@ -68,7 +66,7 @@ internal sealed class KurulumPenceresi : Form
         durum.Location = new Point(98, 222);
         // Right-aligned: 24 margin, then the 110-wide install button, an 8 gap, then this 100-wide
         // button, so its left edge is 500-242=258.
-        vazgec.SetBounds(ClientSize.Width - 24 - 100 - 8 - 110, ClientSize.Height - 24 - (int)(34 * oran), 100, 34);
+        vazgec.SetBounds(ClientSize.Width - 24 - 100 - 8 - 110, ClientSize.Height - 24 - 34, 100, 34);
         kur.SetBounds(ClientSize.Width - 24 - 110, ClientSize.Height - 24 - 34, 110, 34);
         Controls.AddRange(new Control[] { simge, baslik, aciklama, masaustu, opencode, ilerleme, durum, kur, vazgec });
         foreach (var d in new[] { kur, vazgec }) { d.FlatStyle = FlatStyle.Flat; d.Cursor = Cursors.Hand; }
@@ -114,8 +112,7 @@ internal sealed class KurulumPenceresi : Form
         ControlBox = false;
         try
         {
-            Action<string> durumIletisi = m => durum.Text = m;
-            var sonuc = await Kurulum.Kur(this, masaustu.Checked, durumIletisi);
+            var sonuc = await Kurulum.Kur(this, masaustu.Checked, m => durum.Text = m);
             // The user cancelled inside Kurulum.Kur, so the window closes without starting the
             // app.
             if (sonuc == "vazgecildi") { Close(); return; }
