@@ -44,14 +44,14 @@ internal static class OpenCodeKurucu
     public static int? Yuzde { get; private set; }
     public static string Ileti { get; private set; }
     private static Task<bool> suren;
-    private static SynchronizationContext Arayuz;
+    private static SynchronizationContext arayuzBaglami;
 
     /// <summary>Tek seferlik kurulum; çalışırken tekrar çağrılırsa aynı işlemi bekler.</summary>
     public static Task<bool> Kur()
     {
         // Remember the first caller's UI context so later progress events can be posted back to
         // that thread even though the download runs after ConfigureAwait(false).
-        if (SynchronizationContext.Current != null) Arayuz = SynchronizationContext.Current;
+        if (SynchronizationContext.Current != null) arayuzBaglami = SynchronizationContext.Current;
         // While a run is unfinished, every caller gets the same task; once it has completed, a new
         // call starts a fresh attempt.
         return suren != null && !suren.IsCompleted ? suren : suren = KurAsil();
@@ -64,8 +64,8 @@ internal static class OpenCodeKurucu
         if (olay == null) return;
         // Falls back to the current context, and with none at all the handlers run synchronously
         // on the download thread.
-        var eş = Arayuz ?? SynchronizationContext.Current;
-        if (eş != null) eş.Post(_ => olay(), null);
+        var baglam = arayuzBaglami ?? SynchronizationContext.Current;
+        if (baglam != null) baglam.Post(_ => olay(), null);
         else olay();
     }
 
@@ -94,7 +94,7 @@ internal static class OpenCodeKurucu
                     {
                         var tampon = new byte[81920];
                         long inen = 0;
-                        int sonYüzde = -1;
+                        int sonYuzde = -1;
                         int okunan;
                         while ((okunan = await akis.ReadAsync(tampon, 0, tampon.Length).ConfigureAwait(false)) > 0)
                         {
@@ -107,8 +107,8 @@ internal static class OpenCodeKurucu
                                 // Multiply before dividing so integer math keeps precision; e.g.
                                 // 40,000,000 of 80,000,000 bytes gives 50. Reporting only on
                                 // change limits events to about 101.
-                                var yüzde = (int)(inen * 100 / toplam.Value);
-                                if (yüzde != sonYüzde) { sonYüzde = yüzde; Bildir("iniyor", yüzde, null); }
+                                var yuzde = (int)(inen * 100 / toplam.Value);
+                                if (yuzde != sonYuzde) { sonYuzde = yuzde; Bildir("iniyor", yuzde, null); }
                             }
                         }
                     }
