@@ -487,9 +487,9 @@ namespace TelroDex
                         if (jeton.Length > 0)
                         {
                             var dogrulanan = await Github.Dogrula(jeton);
-                            if (dogrulanan.Item1 == null) { Yanitla(id, null, dogrulanan.Item2); break; }
-                            if (!AnahtarKasasi.Yaz(jeton, dogrulanan.Item1, "TelroDex:github-jetonu")) { Yanitla(id, null, "Jeton kaydedilemedi."); break; }
-                            kim = dogrulanan.Item1;
+                            if (dogrulanan.Kullanici == null) { Yanitla(id, null, dogrulanan.Hata); break; }
+                            if (!AnahtarKasasi.Yaz(jeton, dogrulanan.Kullanici, "TelroDex:github-jetonu")) { Yanitla(id, null, "Jeton kaydedilemedi."); break; }
+                            kim = dogrulanan.Kullanici;
                         }
                         var setDizisi = ileti.ContainsKey("setler") ? ileti["setler"] as object[] : null;
                         var setler = (setDizisi == null ? Enumerable.Empty<string>() : setDizisi.OfType<string>())
