@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
+using System.Reflection;
 using System.Text;
 using System.Windows.Forms;
 using Xunit;
@@ -25,7 +26,9 @@ namespace TelroDex.Testler
             o.Bekle(() => AnahtarKasasi.KullaniciOku("TelroDex:api-anahtari") == "zeynep");
             string ilk = AnahtarKasasi.Oku("TelroDex:api-anahtari");
             Assert.StartsWith("tdx-", ilk);
-            o.Bekle(() => o.SonDurum()?["anahtar"] == null);
+            // Açılıştaki denetim sürerken gelen istek yok sayılır; önce o biter.
+            var suruyor = typeof(KodGorunumu).GetField("anahtarSuruyor", BindingFlags.Instance | BindingFlags.NonPublic);
+            o.Bekle(() => o.SonDurum()?["anahtar"] == null && !(bool)suruyor.GetValue(o.Pencere.Kod));
 
             o.KodIste("anahtarHazirla");
             o.Bekle(() => AnahtarKasasi.Oku("TelroDex:api-anahtari") != ilk);
